@@ -1,0 +1,14 @@
+namespace CaldeRix
+{
+    public enum ColumnType
+    {
+        TEXT,
+        DATETIME,
+        INTEGER,
+        DECIMAL,
+        BLOB,
+        FLOAT,
+        DOUBLE,
+        BOOLEAN
+    }
+}

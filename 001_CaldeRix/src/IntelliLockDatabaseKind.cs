@@ -1,0 +1,6 @@
+public enum IntelliLockDatabaseKind
+{
+    Current,
+    ClassicLegacy,
+    Unsupported
+}

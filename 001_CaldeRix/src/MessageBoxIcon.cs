@@ -1,0 +1,8 @@
+public enum MessageBoxIcon
+{
+    None,
+    Info,
+    Success,
+    Warning,
+    Error
+}

@@ -1,0 +1,5 @@
+public enum SystemHealthSeverity
+{
+    Warning,
+    Error
+}

@@ -1,0 +1,178 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Collections.Specialized;
+using System.ComponentModel;
+using System.Data;
+using System.Data.Common;
+using System.Globalization;
+using System.Web;
+using System.Web.UI;
+using System.Web.UI.WebControls;
+
+namespace Allavan.WebControls
+{
+    public class AllavanSqlDataSource : SqlDataSource
+    {
+        private const string ParameterPrefix = "__ezwc_";
+        private string _baseSelectCommand;
+
+        public AllavanSqlDataSource()
+        {
+            Selecting += NormalizeSelectingStringParameterSizes;
+            Inserting += NormalizeCommandStringParameterSizes;
+            Updating += NormalizeCommandStringParameterSizes;
+            Deleting += NormalizeCommandStringParameterSizes;
+        }
+
+        [Browsable(false)]
+        public string BaseSelectCommand { get { return _baseSelectCommand ?? SelectCommand; } }
+
+        internal int PrepareServerSelect(string whereClause, IList<QueryParameterValue> parameters,
+            string quotedOrderColumn, bool descending, string quotedTieBreakerColumn,
+            int startRowIndex, int maximumRows)
+        {
+            if (maximumRows <= 0) throw new ArgumentOutOfRangeException("maximumRows");
+            if (string.IsNullOrWhiteSpace(_baseSelectCommand))
+                _baseSelectCommand = NormalizeSelectCommand(SelectCommand);
+            if (string.IsNullOrWhiteSpace(_baseSelectCommand))
+                throw new InvalidOperationException("A SelectCommand is required for server-side paging.");
+
+            RemoveGeneratedSelectParameters();
+
+            var baseParameterValues = SelectParameters.GetValues(HttpContext.Current, this);
+            string filteredSource = BuildFilteredSource(_baseSelectCommand, whereClause);
+            int totalRowCount = ExecuteCount(filteredSource, baseParameterValues, parameters);
+            string orderBy = BuildOrderBy(quotedOrderColumn, descending, quotedTieBreakerColumn);
+
+            SelectCommand = filteredSource + orderBy + " LIMIT " +
+                maximumRows.ToString(CultureInfo.InvariantCulture) + " OFFSET " +
+                Math.Max(0, startRowIndex).ToString(CultureInfo.InvariantCulture);
+            AddGeneratedSelectParameters(parameters);
+            FilterExpression = string.Empty;
+            return totalRowCount;
+        }
+
+        private static string BuildOrderBy(string quotedOrderColumn, bool descending,
+            string quotedTieBreakerColumn)
+        {
+            if (string.IsNullOrEmpty(quotedOrderColumn)) return string.Empty;
+            string orderBy = " ORDER BY " + quotedOrderColumn + (descending ? " DESC" : " ASC");
+            if (!string.IsNullOrEmpty(quotedTieBreakerColumn) &&
+                !string.Equals(quotedOrderColumn, quotedTieBreakerColumn, StringComparison.OrdinalIgnoreCase))
+                orderBy += ", " + quotedTieBreakerColumn + " ASC";
+            return orderBy;
+        }
+
+        private static string NormalizeSelectCommand(string command)
+        {
+            string normalized = (command ?? string.Empty).Trim();
+            while (normalized.EndsWith(";", StringComparison.Ordinal))
+                normalized = normalized.Substring(0, normalized.Length - 1).TrimEnd();
+            return normalized;
+        }
+
+        private static string BuildFilteredSource(string baseCommand, string whereClause)
+        {
+            var source = "SELECT * FROM (" + baseCommand + ") AS [ez_data]";
+            if (!string.IsNullOrWhiteSpace(whereClause)) source += " WHERE " + whereClause;
+            return source;
+        }
+
+        private int ExecuteCount(string filteredSource, IOrderedDictionary baseParameterValues,
+            IList<QueryParameterValue> parameters)
+        {
+            using (var connection = DbProviderFactories.GetFactory(ProviderName).CreateConnection())
+            {
+                if (connection == null)
+                    throw new InvalidOperationException("The configured database provider could not create a connection.");
+                connection.ConnectionString = ConnectionString;
+                using (var command = connection.CreateCommand())
+                {
+                    command.CommandText = "SELECT COUNT(*) FROM (" + filteredSource + ") AS [ez_count]";
+                    AddCommandParameters(command, baseParameterValues, parameters);
+                    connection.Open();
+                    return Convert.ToInt32(command.ExecuteScalar(), CultureInfo.InvariantCulture);
+                }
+            }
+        }
+
+        private static void AddCommandParameters(DbCommand command, IOrderedDictionary baseParameterValues,
+            IList<QueryParameterValue> parameters)
+        {
+            if (baseParameterValues != null)
+                foreach (DictionaryEntry entry in baseParameterValues)
+                    AddCommandParameter(command, Convert.ToString(entry.Key, CultureInfo.InvariantCulture), entry.Value);
+            if (parameters != null)
+                foreach (QueryParameterValue parameter in parameters)
+                    AddCommandParameter(command, parameter.Name, parameter.Value);
+        }
+
+        private static void AddCommandParameter(DbCommand command, string name, object value)
+        {
+            string normalized = (name ?? string.Empty).TrimStart('@', ':', '$');
+            if (normalized.Length == 0) throw new InvalidOperationException("A query parameter has no name.");
+            DbParameter parameter = command.CreateParameter();
+            parameter.ParameterName = "@" + normalized;
+            parameter.Value = value ?? DBNull.Value;
+            command.Parameters.Add(parameter);
+        }
+
+        private void AddGeneratedSelectParameters(IList<QueryParameterValue> parameters)
+        {
+            if (parameters == null) return;
+            foreach (var parameter in parameters)
+            {
+                string value = Convert.ToString(parameter.Value, CultureInfo.InvariantCulture) ?? string.Empty;
+                SelectParameters.Add(new Parameter
+                {
+                    Name = parameter.Name,
+                    Type = TypeCode.String,
+                    DefaultValue = value,
+                    Size = Math.Max(1, value.Length)
+                });
+            }
+        }
+
+        private void RemoveGeneratedSelectParameters()
+        {
+            var generated = new List<Parameter>();
+            foreach (Parameter parameter in SelectParameters)
+                if (parameter.Name.StartsWith(ParameterPrefix, StringComparison.Ordinal)) generated.Add(parameter);
+            foreach (Parameter parameter in generated) SelectParameters.Remove(parameter);
+        }
+
+        internal static string CreateParameterName(int index)
+        {
+            return ParameterPrefix + index.ToString(CultureInfo.InvariantCulture);
+        }
+
+        private static void NormalizeSelectingStringParameterSizes(object sender, SqlDataSourceSelectingEventArgs e)
+        {
+            NormalizeStringParameterSizes(e == null ? null : e.Command);
+        }
+
+        private static void NormalizeCommandStringParameterSizes(object sender, SqlDataSourceCommandEventArgs e)
+        {
+            NormalizeStringParameterSizes(e == null ? null : e.Command);
+        }
+
+        private static void NormalizeStringParameterSizes(DbCommand command)
+        {
+            if (command == null) return;
+            foreach (DbParameter parameter in command.Parameters)
+                if (parameter.Size <= 0 && IsStringParameter(parameter.DbType))
+                {
+                    string text = parameter.Value == null || parameter.Value is DBNull ? string.Empty :
+                        Convert.ToString(parameter.Value, CultureInfo.InvariantCulture);
+                    parameter.Size = Math.Max(1, text == null ? 0 : text.Length);
+                }
+        }
+
+        private static bool IsStringParameter(DbType type)
+        {
+            return type == DbType.String || type == DbType.StringFixedLength ||
+                type == DbType.AnsiString || type == DbType.AnsiStringFixedLength;
+        }
+    }
+}
