@@ -1,41 +1,11 @@
 using System;
 
-public sealed class CommerceProfile
+public sealed class CommerceParsedEvent
 {
-    public string ProfileId;
-    public string Name;
-    public string Provider;
-    public string RouteKey;
-    public string Secret;
-    public bool HasSecret;
-    public string AccountIdentifier;
-    public bool Enabled;
-    public bool ProcessTestEvents;
-    public bool AddCustomer;
-    public bool CreateSale;
-    public bool CreateLicense;
-    public bool SendEmail;
-    public DateTime CreatedUtc;
-    public DateTime UpdatedUtc;
 }
 
-public sealed class CommerceProductMap
+public sealed class CommerceFulfillmentItem
 {
-    public string ProductMapId;
-    public string ProfileId;
-    public string ProfileName;
-    public string ExternalProductId;
-    public string ProductId;
-    public string ProductName;
-    public string LicenseType;
-    public int ExpirationDays;
-    public bool Enabled;
-}
-
-public sealed class CommerceProductOption
-{
-    public string ProductId;
-    public string DisplayName;
 }
 
 public sealed class CommerceFulfillmentRequest
@@ -60,19 +30,6 @@ public sealed class CommerceEmailSettings
     public string SubjectTemplate;
     public string BodyTemplate;
     public string AttachmentFileName;
-}
-
-public sealed class CommerceEventLogItem
-{
-    public string EventId;
-    public string ProfileName;
-    public string ProviderEventId;
-    public string ExternalOrderId;
-    public string EventType;
-    public bool IsLive;
-    public DateTime ReceivedUtc;
-    public string Status;
-    public string ErrorMessage;
 }
 
 public sealed class CommerceOutboxItem

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using DB;
 
 public static class TableManagementPolicy
 {
@@ -278,7 +279,7 @@ public class DBHelper
 
     public static CaldeRix.DataBase GetDataBase()
     {
-        String dblocation = AppDomain.CurrentDomain.GetData("DataDirectory").ToString() + "\\" + ConfigurationHelper.GetAppSetting("il_db_filename");
+        String dblocation = Path.Combine(AppDomain.CurrentDomain.GetData("DataDirectory").ToString(), ConfigurationHelper.GetAppSetting("il_db_filename"));
         String password = ConfigurationHelper.GetAppSetting("dbpassword");
         DatabaseProvider.EnsureModernDatabase(dblocation, password, true);
         return new CaldeRix.DataBase(dblocation, password);

@@ -5,6 +5,8 @@ using System.IO;
 using System.Security.Cryptography;
 using Microsoft.Data.Sqlite;
 using CaldeRix;
+using DB;
+using IntelliLock;
 
 /// <summary>
 /// Creates, inspects and upgrades the explicit internal IntelliLock database schema version.
@@ -419,6 +421,19 @@ public static class DatabaseSchemaManager
 
     public static string GetCurrentPepperFingerprint()
     {
+        byte[] pepper = File.ReadAllBytes(GetCurrentPepperFile());
+        try
+        {
+            return ComputePepperFingerprint(pepper);
+        }
+        finally
+        {
+            Array.Clear(pepper, 0, pepper.Length);
+        }
+    }
+
+    internal static string GetCurrentPepperFile()
+    {
         string pepperFile;
         if (InstallationSettings.IsInstalled)
         {
@@ -433,15 +448,7 @@ public static class DatabaseSchemaManager
                 Convert.ToString(AppDomain.CurrentDomain.GetData("DataDirectory")));
         }
 
-        byte[] pepper = File.ReadAllBytes(pepperFile);
-        try
-        {
-            return ComputePepperFingerprint(pepper);
-        }
-        finally
-        {
-            Array.Clear(pepper, 0, pepper.Length);
-        }
+        return pepperFile;
     }
 
     private static void ValidatePepperCompatibility(SqliteConnection connection, IntelliLockDatabaseInspection inspection)

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using Microsoft.Data.Sqlite;
+using DB;
 
 /// <summary>
 /// Provides concurrency-safe persistence for active floating license sessions.

@@ -1,4 +1,5 @@
 using System;
+using IntelliLock;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text;

@@ -6,6 +6,7 @@ using System.Globalization;
 using System.IO;
 using System.Text;
 using Microsoft.Data.Sqlite;
+using DB;
 
 /// <summary>
 ///     Result of transactionally importing a classic IntelliLock database through

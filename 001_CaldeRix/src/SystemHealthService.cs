@@ -1,4 +1,5 @@
 using System;
+using Allavan.WebManagement.Core;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;

@@ -43,7 +43,10 @@ namespace DB
 
                 if (Environment.OSVersion.Platform != PlatformID.Win32NT)
                 {
-                    throw new PlatformNotSupportedException("IntelliLock License Server requires the Windows SQLite3MC binaries.");
+                    // Elsewhere the bundle's native library is found beside the assemblies.
+                    SQLitePCL.Batteries_V2.Init();
+                    _initialized = true;
+                    return;
                 }
 
                 string architecture = IntPtr.Size == 8 ? "x64" : "x86";
@@ -132,7 +135,7 @@ namespace DB
             if (modern != null)
             {
                 format = String.IsNullOrEmpty(password)
-                    ? DatabaseEncryptionFormat.Modern
+                    ? DatabaseEncryptionFormat.Plaintext
                     : DatabaseEncryptionFormat.ModernChaCha20Poly1305;
                 return modern;
             }

@@ -1,6 +1,5 @@
 namespace IntelliLock
 {
-    using Resources = Allavan.WebManagement.Core.Properties.Resources;
     using System.Security.Cryptography;
 
     internal class Secrets
