@@ -10,6 +10,7 @@ using System.Security.Cryptography;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.Windows.Forms;
+using IntelliLock.Licensing;
 
 namespace ClipboardListApp
 {
@@ -40,7 +41,7 @@ namespace ClipboardListApp
 
         private void BtnCopy_Click(object sender, EventArgs e)
         {
-            var list = HistoryStore.Instance.GetProcessesWithPorts();
+            var list = FloatingLicenseServer.Instance.GetProcessesWithPorts();
             if (list.Count > 0)
             {
                 StringBuilder sb = new StringBuilder();
@@ -55,7 +56,7 @@ namespace ClipboardListApp
 
         private void UpdateList()
         {
-            var list = HistoryStore.Instance.GetProcessesWithPorts();
+            var list = FloatingLicenseServer.Instance.GetProcessesWithPorts();
 
             // Remove items that are no longer in the list
             while (list.Count < listProcessesWithPort.Items.Count)

@@ -29,6 +29,8 @@ namespace FloatingLicenseService {
                 WindowState = FormWindowState.Minimized;
                 mynotifyicon.Visible = true;
                 Hide();
+                // Application.Run shows its form, so it is hidden again once shown.
+                Shown += delegate { Hide(); };
             }
 
             uriLabel.Text = "Uri: " + FloatingLicenseManager.GetLocalUri();
@@ -215,7 +217,7 @@ namespace FloatingLicenseService {
 
 
         private void showCurrentFloatingUsersToolStripMenuItem_Click(object sender, EventArgs e) {
-            CurrentUsersForm f = new CurrentUsersForm();
+            ClipboardListApp.ClipboardListForm f = new ClipboardListApp.ClipboardListForm();
             f.ShowDialog();
         }
         /// <summary>

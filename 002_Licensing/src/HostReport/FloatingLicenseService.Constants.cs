@@ -1,17 +1,18 @@
 using System;
 using System.Net;
-using Licensing.Access;
 
-namespace HostReport
+namespace IntelliLock.Licensing
 {
-    internal class HostReporter
+    internal class FloatingLicenseManager
     {
+        internal const string FloatingLicenseServiceName = "FloatingLicenseService";
+        internal const string FloatingLicenseServiceDisplayName = "Floating License Service";
         internal static int Port = 2202;
         internal static string ReportTitle = "";
         internal static string ReportNote = "FloatingLicense";
         static bool remoteServerCreated;
 
-        internal static string BuildReportText()
+        internal static string GetLocalUri()
         {
             LoadSettings();
             return "IPv4:" + Dns.GetHostEntry("localhost").HostName + ":"
@@ -20,18 +21,18 @@ namespace HostReport
 
         internal static void LoadSettings()
         {
-            if (LicenseAccessor.GetLicenseData().GetProviderType() == ProtectionActions.ActionKind.Remote)
+            if (CurrentLicense.License.IsFloatingLicenseServer)
             {
-                if (LicenseAccessor.GetLicenseData().GetValues()["port"] != null)
+                if (CurrentLicense.License.LicenseInformation["port"] != null)
                 {
-                    Port = Convert.ToInt32(LicenseAccessor.GetLicenseData().GetValues()["port"]);
+                    Port = Convert.ToInt32(CurrentLicense.License.LicenseInformation["port"]);
                 }
-                object serverObj = LicenseAccessor.GetLicenseData().GetValues()["server"];
+                object serverObj = CurrentLicense.License.LicenseInformation["server"];
                 if (serverObj != null)
                 {
                     ReportTitle = serverObj.ToString();
                 }
-                object userObj = LicenseAccessor.GetLicenseData().GetValues()["user"];
+                object userObj = CurrentLicense.License.LicenseInformation["user"];
                 if (userObj != null)
                 {
                     ReportNote = userObj.ToString();
@@ -39,38 +40,38 @@ namespace HostReport
             }
         }
 
-        internal static void TryCreateRemoteServer()
+        internal static void RunFloatingLicenseService()
         {
-            if (!remoteServerCreated && LicenseAccessor.GetLicenseData().GetProviderType() == ProtectionActions.ActionKind.Remote)
+            if (!remoteServerCreated && CurrentLicense.License.IsFloatingLicenseServer)
             {
                 bool canDevLic = false;
                 bool canRuntimeLic = false;
-                int maxReserved = Convert.ToInt32(LicenseAccessor.GetLicenseData().GetValues()["MaxReserved"]);
-                int expired = Convert.ToInt32(LicenseAccessor.GetLicenseData().GetValues()["Expired"]);
-                int period = Convert.ToInt32(LicenseAccessor.GetLicenseData().GetValues()["ReservedExpiredPeriod"]);
-                if (string.Equals(LicenseAccessor.GetLicenseData().GetValues()["Dev"]?.ToString(), "1", StringComparison.OrdinalIgnoreCase))
+                int maxReserved = Convert.ToInt32(CurrentLicense.License.LicenseInformation["MaxReserved"]);
+                int expired = Convert.ToInt32(CurrentLicense.License.LicenseInformation["Expired"]);
+                int period = Convert.ToInt32(CurrentLicense.License.LicenseInformation["ReservedExpiredPeriod"]);
+                if (string.Equals(CurrentLicense.License.LicenseInformation["Dev"]?.ToString(), "1", StringComparison.OrdinalIgnoreCase))
                 {
                     canDevLic = true;
                 }
-                if (string.Equals(LicenseAccessor.GetLicenseData().GetValues()["Runtime"]?.ToString(), "1", StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(CurrentLicense.License.LicenseInformation["Runtime"]?.ToString(), "1", StringComparison.OrdinalIgnoreCase))
                 {
                     canRuntimeLic = true;
                 }
-                HistoryStore.Instance.CreateServer(BuildReportText(), maxReserved, canDevLic, canRuntimeLic, expired, period);
+                FloatingLicenseServer.Instance.CreateServer(GetLocalUri(), maxReserved, canDevLic, canRuntimeLic, expired, period);
                 remoteServerCreated = true;
             }
         }
 
-        internal static void StopReport()
+        internal static void StopFloatingLicenseService()
         {
-            if (remoteServerCreated && LicenseAccessor.GetLicenseData().GetProviderType() == ProtectionActions.ActionKind.Remote)
+            if (remoteServerCreated && CurrentLicense.License.IsFloatingLicenseServer)
             {
-                HistoryStore.Instance.CloseServer();
+                FloatingLicenseServer.Instance.CloseServer();
                 remoteServerCreated = false;
             }
         }
 
-        internal static bool IsReported
+        internal static bool FloatingLicenseServiceRunning
         {
             get { return remoteServerCreated; }
         }
