@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using CaldeRix;
 
 namespace LicenseServer.Tests
@@ -17,7 +19,21 @@ namespace LicenseServer.Tests
             Directory.CreateDirectory(AppData);
             AppDomain.CurrentDomain.SetData("DataDirectory", AppData);
             DatabasePath = Path.Combine(AppData, "test.ildb");
-            using (DataBase db = new DataBase(DatabasePath, Password))
+            CreateDatabase(DatabasePath);
+            File.WriteAllBytes(Path.Combine(AppData, "hash.pepper"), Guid.NewGuid().ToByteArray().Concat(Guid.NewGuid().ToByteArray()).ToArray());
+            typeof(InstallationSettings).GetField("_cached", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            AccessManagerSecurity.InvalidateSchema();
+            DatabaseSchemaManager.InvalidateReadyState();
+            ServiceEndpointManager.InvalidateSchema();
+            SystemHealthService.Invalidate();
+        }
+
+        /// <summary>
+        /// Makes an encrypted database at the path from the shipped core schema.
+        /// </summary>
+        public static void CreateDatabase(string path)
+        {
+            using (DataBase db = new DataBase(path, Password))
             {
                 db.ExecuteNonQuery(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "CoreSchema.sql")));
             }

@@ -29,7 +29,7 @@ public static class CustomerDisplayFormatter
         ValidateSqlAlias(tableAlias);
         string prefix = tableAlias + ".";
         string company = "TRIM(COALESCE(" + prefix + "[Company], ''))";
-        string person = "TRIM(COALESCE(" + prefix + "[FirstName], '') || ' ' || COALESCE(" + prefix + "[LastName], ''))";
+        string person = "TRIM(TRIM(COALESCE(" + prefix + "[FirstName], '')) || ' ' || TRIM(COALESCE(" + prefix + "[LastName], '')))";
         return "CASE WHEN " + company + " <> '' AND " + person + " <> '' THEN " + company + " || ' - ' || " + person +
                " WHEN " + company + " <> '' THEN " + company +
                " WHEN " + person + " <> '' THEN " + person +
