@@ -39,6 +39,30 @@ namespace LicenseServer.Tests
             }
         }
 
+        /// <summary>
+        /// Saves installation settings for this site, with its project file, an administrator
+        /// and a default project, the way setup leaves a complete installation.
+        /// </summary>
+        public TestSite Install()
+        {
+            File.WriteAllText(Path.Combine(AppData, ProjectFile), "project");
+            InstallationSettings.Save(InstallationSettings.Create("test.ildb", Password, ProjectFile, "hash.pepper"),
+                InstallationProtectionMode.ServerBound);
+            using (DataBase db = new DataBase(DatabasePath, Password))
+            {
+                db.ExecuteNonQuery("INSERT INTO [Project] ([ProjectID], [Name], [ProjectFilePath], [IsDefault]) VALUES ('pr', 'Main', @path, 1)",
+                    new Microsoft.Data.Sqlite.SqliteParameter("@path", ProjectFile));
+                var users = new AccessManager(db);
+                AccessManagerItem admin = users.AddAccessManagerItem();
+                admin.UserName = "admin";
+                admin.Password = AccessManagerSecurity.CreateStoredPasswordHash("admin-password");
+                users.Save();
+            }
+            return this;
+        }
+
+        public const string ProjectFile = "IntelliLockProject_test.ilproj";
+
         public string AppData { get; private set; }
         public string DatabasePath { get; private set; }
 

@@ -275,6 +275,7 @@ public static class CommerceManager {
             accountIdentifier,
             false
         );
+        EnsureSchema();
         string id = Guid.NewGuid().ToString();
         string routeKey = GenerateRouteKey();
         string stored = string.IsNullOrEmpty(secret)
@@ -524,6 +525,7 @@ public static class CommerceManager {
 
     public static void DeleteProductMap(string productMapId)
     {
+        EnsureSchema();
         using (SqliteConnection connection = OpenConnection()) {
             using (SqliteCommand command = connection.CreateCommand()) {
                 command.CommandText =
@@ -672,6 +674,7 @@ public static class CommerceManager {
                 throw new ArgumentException("Enter a sender email address.");
             }
         }
+        EnsureSchema();
         using (SqliteConnection connection = OpenConnection()) {
             using (SqliteCommand command = connection.CreateCommand()) {
                 StringBuilder sql = new StringBuilder();
