@@ -16,9 +16,12 @@ namespace Allavan.WebControls
     {
         private const string ParameterPrefix = "__ezwc_";
         private string _baseSelectCommand;
+        private IList<QueryParameterValue> _generatedParameters;
+        private int _totalRowCount = -1;
 
         public AllavanSqlDataSource()
         {
+            Selecting += AddGeneratedSelectParameters;
             Selecting += NormalizeSelectingStringParameterSizes;
             Inserting += NormalizeCommandStringParameterSizes;
             Updating += NormalizeCommandStringParameterSizes;
@@ -42,13 +45,13 @@ namespace Allavan.WebControls
 
             var baseParameterValues = SelectParameters.GetValues(HttpContext.Current, this);
             string filteredSource = BuildFilteredSource(_baseSelectCommand, whereClause);
-            int totalRowCount = ExecuteCount(filteredSource, baseParameterValues, parameters);
+            int totalRowCount = _totalRowCount = ExecuteCount(filteredSource, baseParameterValues, parameters);
             string orderBy = BuildOrderBy(quotedOrderColumn, descending, quotedTieBreakerColumn);
 
             SelectCommand = filteredSource + orderBy + " LIMIT " +
                 maximumRows.ToString(CultureInfo.InvariantCulture) + " OFFSET " +
                 Math.Max(0, startRowIndex).ToString(CultureInfo.InvariantCulture);
-            AddGeneratedSelectParameters(parameters);
+            _generatedParameters = parameters;
             FilterExpression = string.Empty;
             return totalRowCount;
         }
@@ -118,19 +121,42 @@ namespace Allavan.WebControls
             command.Parameters.Add(parameter);
         }
 
-        private void AddGeneratedSelectParameters(IList<QueryParameterValue> parameters)
+        /// <summary>
+        /// The generated WHERE values go to the command alone, not to the tracked SelectParameters.
+        /// </summary>
+        private void AddGeneratedSelectParameters(object sender, SqlDataSourceSelectingEventArgs e)
         {
-            if (parameters == null) return;
-            foreach (var parameter in parameters)
+            if (e.Command != null) AddCommandParameters(e.Command, null, _generatedParameters);
+        }
+
+        protected override SqlDataSourceView CreateDataSourceView(string viewName)
+        {
+            return new ServerPagedView(this, viewName, Context);
+        }
+
+        /// <summary>
+        /// Once PrepareServerSelect has limited the command to one page, the view reports that it
+        /// pages and gives the total row count, so the grid pages on the server.
+        /// </summary>
+        private sealed class ServerPagedView : SqlDataSourceView
+        {
+            private readonly AllavanSqlDataSource _owner;
+
+            public ServerPagedView(AllavanSqlDataSource owner, string name, HttpContext context)
+                : base(owner, name, context)
             {
-                string value = Convert.ToString(parameter.Value, CultureInfo.InvariantCulture) ?? string.Empty;
-                SelectParameters.Add(new Parameter
-                {
-                    Name = parameter.Name,
-                    Type = TypeCode.String,
-                    DefaultValue = value,
-                    Size = Math.Max(1, value.Length)
-                });
+                _owner = owner;
+            }
+
+            public override bool CanPage { get { return _owner._totalRowCount >= 0; } }
+            public override bool CanRetrieveTotalRowCount { get { return CanPage; } }
+
+            protected override IEnumerable ExecuteSelect(DataSourceSelectArguments arguments)
+            {
+                if (!CanPage) return base.ExecuteSelect(arguments);
+                // The command already holds one page; the base view itself refuses paging arguments.
+                arguments.TotalRowCount = _owner._totalRowCount;
+                return base.ExecuteSelect(new DataSourceSelectArguments(arguments.SortExpression));
             }
         }
 
@@ -161,12 +187,16 @@ namespace Allavan.WebControls
         {
             if (command == null) return;
             foreach (DbParameter parameter in command.Parameters)
+            {
+                // Mono's SqlDataSourceView passes an empty value on as null, which the provider refuses.
+                if (parameter.Value == null) parameter.Value = DBNull.Value;
                 if (parameter.Size <= 0 && IsStringParameter(parameter.DbType))
                 {
-                    string text = parameter.Value == null || parameter.Value is DBNull ? string.Empty :
+                    string text = parameter.Value is DBNull ? string.Empty :
                         Convert.ToString(parameter.Value, CultureInfo.InvariantCulture);
                     parameter.Size = Math.Max(1, text == null ? 0 : text.Length);
                 }
+            }
         }
 
         private static bool IsStringParameter(DbType type)
