@@ -23,7 +23,8 @@ namespace LicenseServer.Tests
         public ExampleSite()
         {
             string root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../.."));
-            File.Delete(Path.Combine(root, "examples/App_Data/example.ildb"));
+            string database = Path.Combine(root, "examples/App_Data/example.ildb");
+            if (File.Exists(database)) File.Delete(database);
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
