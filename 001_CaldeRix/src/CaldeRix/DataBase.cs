@@ -113,17 +113,7 @@ namespace CaldeRix
 
         public void AddColumnToTable(string table, ILDBColumn column)
         {
-            string sql = "ALTER TABLE " + Quote(table) + " ADD COLUMN " + Quote(column.Name) + " " + column.ColumnType;
-            if (!string.IsNullOrEmpty(column.DefaultValue))
-            {
-                sql += " DEFAULT " + column.DefaultValue;
-                if (column.NotNull)
-                {
-                    sql += " NOT NULL";
-                }
-            }
-
-            ExecuteNonQuery(sql);
+            ExecuteNonQuery("ALTER TABLE " + Quote(table) + " ADD COLUMN " + Quote(column.Name) + " " + column.ColumnType);
         }
 
         public void RemoveColumnFromTable(string table, string column)
