@@ -1,5 +1,4 @@
 using System.IO;
-using System.Reflection;
 using IntelliLock;
 using Xunit;
 
@@ -7,11 +6,6 @@ namespace LicenseServer.Tests
 {
     public class InstallationSettingsTests
     {
-        static void ForgetLoaded()
-        {
-            typeof(InstallationSettings).GetField("_cached", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
-        }
-
         [Theory]
         [InlineData(InstallationProtectionMode.ServerBound)]
         [InlineData(InstallationProtectionMode.Portable)]
@@ -21,7 +15,7 @@ namespace LicenseServer.Tests
             {
                 Assert.False(InstallationSettings.IsInstalled);
                 InstallationSettings.Save(InstallationSettings.Create("IntelliLockDB_1.ildb", "pw", "IntelliLockProject_1.ilproj", "hash_1.pepper"), mode);
-                ForgetLoaded();
+                TestSite.ForgetLoadedSettings();
 
                 InstallationSettings settings;
                 string error;
@@ -42,7 +36,7 @@ namespace LicenseServer.Tests
                 if (mode == InstallationProtectionMode.Portable)
                 {
                     foreach (string key in Directory.GetFiles(site.AppData, "*.portable.key")) File.Delete(key);
-                    ForgetLoaded();
+                    TestSite.ForgetLoadedSettings();
                     Assert.False(InstallationSettings.TryLoad(out settings, out error));
                     Assert.NotNull(error);
                 }

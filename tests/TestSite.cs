@@ -21,11 +21,19 @@ namespace LicenseServer.Tests
             DatabasePath = Path.Combine(AppData, "test.ildb");
             CreateDatabase(DatabasePath);
             File.WriteAllBytes(Path.Combine(AppData, "hash.pepper"), Guid.NewGuid().ToByteArray().Concat(Guid.NewGuid().ToByteArray()).ToArray());
-            typeof(InstallationSettings).GetField("_cached", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            ForgetLoadedSettings();
             AccessManagerSecurity.InvalidateSchema();
             DatabaseSchemaManager.InvalidateReadyState();
             ServiceEndpointManager.InvalidateSchema();
             SystemHealthService.Invalidate();
+        }
+
+        /// <summary>
+        /// Drops the installation settings that the process keeps once loaded.
+        /// </summary>
+        public static void ForgetLoadedSettings()
+        {
+            typeof(InstallationSettings).GetField("_cached", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
         }
 
         /// <summary>
