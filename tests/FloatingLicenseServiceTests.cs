@@ -173,8 +173,10 @@ namespace LicenseServer.Tests
                 Assert.True(form.Visible);
                 Assert.Equal(FormWindowState.Normal, form.WindowState);
 
+                Get<Button>(form, "minimizeButton").PerformClick();
                 Get<ToolStripMenuItem>(form, "exitStopServerToolStripMenuItem").PerformClick();
                 Assert.True(form.IsDisposed);
+                Assert.False(Get<NotifyIcon>(form, "mynotifyicon").Visible);
             });
         }
 

@@ -184,6 +184,8 @@ namespace FloatingLicenseService {
         }
 
         private void MainForm_FormClosed(object sender, FormClosedEventArgs e) {
+            // The tray icon is taken down with the window, before the display connection closes.
+            mynotifyicon.Visible = false;
             // The in-process server is stopped before the service is started, so both never run at
             // once from this handler.
             if(FloatingLicenseManager.FloatingLicenseServiceRunning) {
