@@ -2,7 +2,7 @@
 <%@ Register TagPrefix="allavan" Namespace="Allavan.WebControls" Assembly="Allavan.WebControls" %>
 <!DOCTYPE html>
 <html>
-<head runat="server"><title>Licenses</title></head>
+<head runat="server"><meta charset="utf-8" /><title>Licenses</title></head>
 <body>
   <form id="form1" runat="server">
     <allavan:AllavanSqlDataSource ID="LicenseSource" runat="server" />

@@ -121,6 +121,7 @@ namespace LicenseServer.Tests
             Assert.Equal("Displaying items 1 to 10 from 25", ExampleSite.Count(page));
             Assert.Equal(new[] { "Comments: demo" }, ExampleSite.Chips(page));
             Assert.Contains("class=\"allavan-count-cell\" colspan=\"10\"", page);
+            Assert.Contains("<meta charset=\"utf-8\"", page);
 
             page = _site.Post(page, "LicenseGrid", "Page$2");
             Assert.Equal("Displaying items 11 to 20 from 25", ExampleSite.Count(page));
@@ -191,11 +192,15 @@ namespace LicenseServer.Tests
 
             var values = new NameValueCollection();
             foreach (Match box in Regex.Matches(editing, "<input type=\"text\" (?:value=\"([^\"]*)\" )?name=\"([^\"]+)\" title=\"([^\"]+)\""))
-                values[box.Groups[2].Value] = box.Groups[3].Value == "LicenseType" ? "Enterprise" : WebUtility.HtmlDecode(box.Groups[1].Value);
+                values[box.Groups[2].Value] = box.Groups[3].Value == "LicenseType" ? "Enterprise" :
+                    box.Groups[3].Value == "ExpirationDate" ? "02/15/2025" : WebUtility.HtmlDecode(box.Groups[1].Value);
             values[Regex.Match(editing, "name=\"([^\"]+)\" />\\s*</span></td><td><input type=\"text\" value=\"archived\"").Groups[1].Value] = "on";
             string updated = _site.Post(editing, update, "", values);
-            Assert.Matches("<td>L026</td><td>C1</td><td>&nbsp;</td><td>Enterprise</td>", updated);
+            Assert.Matches("<td>L026</td><td>C1</td><td>&nbsp;</td><td>Enterprise</td><td>2024-01-27</td><td>2025-02-15</td>", updated);
             Assert.Matches("disabled=\"disabled\" checked=\"checked\" /></span></td><td>archived</td>", updated);
+
+            updated = _site.Filter(_site.Filter(updated, "*", button: "AllavanResetButton"), "ExpirationDate", from: "2025-02-01", to: "2025-02-28");
+            Assert.Equal(Licenses(26), ExampleSite.Ids(updated));
 
             string deleted = _site.Post(updated, "LicenseGrid", "Delete$0");
             Assert.Empty(ExampleSite.Ids(deleted));

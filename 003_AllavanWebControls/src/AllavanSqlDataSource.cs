@@ -26,6 +26,8 @@ namespace Allavan.WebControls
             Inserting += NormalizeCommandStringParameterSizes;
             Updating += NormalizeCommandStringParameterSizes;
             Deleting += NormalizeCommandStringParameterSizes;
+            Inserting += (sender, e) => ConvertToDeclaredTypes(e.Command, InsertParameters);
+            Updating += (sender, e) => ConvertToDeclaredTypes(e.Command, UpdateParameters);
         }
 
         [Browsable(false)]
@@ -196,6 +198,24 @@ namespace Allavan.WebControls
                         Convert.ToString(parameter.Value, CultureInfo.InvariantCulture);
                     parameter.Size = Math.Max(1, text == null ? 0 : text.Length);
                 }
+            }
+        }
+
+        /// <summary>
+        /// Mono passes an edit box's text on untyped; as .NET does, a text value whose declared parameter
+        /// has another DbType is converted to that type (current culture).
+        /// </summary>
+        private static void ConvertToDeclaredTypes(DbCommand command, ParameterCollection declared)
+        {
+            if (command == null) return;
+            foreach (DbParameter parameter in command.Parameters)
+            {
+                Parameter declaration = declared[parameter.ParameterName.TrimStart('@')];
+                if (declaration == null || !(parameter.Value is string)) continue;
+                TypeCode type = Parameter.ConvertDbTypeToTypeCode(declaration.DbType);
+                if (type == TypeCode.Object || type == TypeCode.String) continue;
+                parameter.DbType = declaration.DbType;
+                parameter.Value = Convert.ChangeType(parameter.Value, type, CultureInfo.CurrentCulture);
             }
         }
 

@@ -4,11 +4,13 @@ namespace DB
     using System.Collections.Generic;
     using System.Data;
     using System.Data.Common;
+    using System.Globalization;
     using Microsoft.Data.Sqlite;
 
     /// <summary>
     /// The factory registered under DatabaseProvider.ProviderInvariantName for data-bound pages: the
-    /// engine's own factory, which makes no data adapter, and an adapter that fills BOOLEAN columns as bool.
+    /// engine's own factory, which makes no data adapter, and an adapter that fills BOOLEAN columns as bool
+    /// and DATETIME columns as DateTime.
     /// </summary>
     public sealed class SqliteProviderFactory : DbProviderFactory
     {
@@ -42,32 +44,39 @@ namespace DB
 
         private sealed class SqliteDataAdapter : DbDataAdapter
         {
+            private static readonly Dictionary<string, Type> FilledTypes = new Dictionary<string, Type>(StringComparer.OrdinalIgnoreCase)
+            {
+                { "BOOLEAN", typeof(bool) }, { "DATETIME", typeof(DateTime) }
+            };
+
             protected override int Fill(DataSet dataSet, string srcTable, IDataReader dataReader, int startRecord, int maxRecords)
             {
-                List<string> booleans = new List<string>();
+                Dictionary<string, Type> typed = new Dictionary<string, Type>();
                 for (int i = 0; i < dataReader.FieldCount; i++)
                 {
-                    if (string.Equals(dataReader.GetDataTypeName(i), "BOOLEAN", StringComparison.OrdinalIgnoreCase))
+                    Type type;
+                    if (FilledTypes.TryGetValue(dataReader.GetDataTypeName(i), out type))
                     {
-                        booleans.Add(dataReader.GetName(i));
+                        typed.Add(dataReader.GetName(i), type);
                     }
                 }
 
                 int count = base.Fill(dataSet, srcTable, dataReader, startRecord, maxRecords);
                 DataTable table = dataSet.Tables[srcTable];
-                foreach (string name in booleans)
+                foreach (KeyValuePair<string, Type> column in typed)
                 {
+                    string name = column.Key;
                     DataColumn stored = table.Columns[name];
-                    DataColumn flag = table.Columns.Add(name + "\u0001", typeof(bool));
+                    DataColumn filled = table.Columns.Add(name + "\u0001", column.Value);
                     foreach (DataRow row in table.Rows)
                     {
-                        row[flag] = row[stored] is DBNull ? (object)DBNull.Value : Convert.ToBoolean(row[stored]);
+                        row[filled] = row[stored] is DBNull ? DBNull.Value : Convert.ChangeType(row[stored], column.Value, CultureInfo.InvariantCulture);
                     }
 
                     int ordinal = stored.Ordinal;
                     table.Columns.Remove(stored);
-                    flag.ColumnName = name;
-                    flag.SetOrdinal(ordinal);
+                    filled.ColumnName = name;
+                    filled.SetOrdinal(ordinal);
                 }
 
                 table.AcceptChanges();
