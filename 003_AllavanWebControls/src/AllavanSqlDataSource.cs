@@ -203,7 +203,8 @@ namespace Allavan.WebControls
 
         /// <summary>
         /// Mono passes an edit box's text on untyped; as .NET does, a text value whose declared parameter
-        /// has another DbType is converted to that type (current culture).
+        /// has another DbType is converted to that type (current culture). Its size limit is lifted, as the
+        /// engine would cut the converted value's text to the size that was given for the edit box's text.
         /// </summary>
         private static void ConvertToDeclaredTypes(DbCommand command, ParameterCollection declared)
         {
@@ -215,6 +216,7 @@ namespace Allavan.WebControls
                 TypeCode type = Parameter.ConvertDbTypeToTypeCode(declaration.DbType);
                 if (type == TypeCode.Object || type == TypeCode.String) continue;
                 parameter.DbType = declaration.DbType;
+                parameter.Size = -1;
                 parameter.Value = Convert.ChangeType(parameter.Value, type, CultureInfo.CurrentCulture);
             }
         }
