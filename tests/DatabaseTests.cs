@@ -51,6 +51,31 @@ namespace LicenseServer.Tests
         }
 
         [Fact]
+        public void RowsOfATableWithATwoColumnKeyAreUpdatedAndDeletedOneByOne()
+        {
+            using (var site = new TestSite())
+            using (DataBase db = DBHelper.GetDataBase())
+            {
+                db.ExecuteNonQuery("CREATE TABLE [Seat] ([Pool] TEXT, [No] TEXT, [Holder] TEXT, PRIMARY KEY ([Pool], [No]))");
+                Table seats = db.GetTable("Seat");
+                foreach (string[] key in new[] { new[] { "a", "1" }, new[] { "a", "2" }, new[] { "b", "1" }, new[] { "b", "2" } })
+                {
+                    TableRow row = seats.New();
+                    row.Set("Pool", key[0]);
+                    row.Set("No", key[1]);
+                    row.Set("Holder", "none");
+                }
+                seats.Save();
+
+                seats.Single(r => r.GetString("Pool") == "b" && r.GetString("No") == "2").Set("Holder", "Ann");
+                seats.Delete(seats.Single(r => r.GetString("Pool") == "a" && r.GetString("No") == "1"));
+                seats.Save();
+
+                Assert.Equal(new[] { "a/2/none", "b/1/none", "b/2/Ann" }, seats.Select(r => r.GetString("Pool") + "/" + r.GetString("No") + "/" + r.GetString("Holder")).OrderBy(s => s).ToArray());
+            }
+        }
+
+        [Fact]
         public void SavingWhileReadingTheSameDatabaseIsRefused()
         {
             using (var site = new TestSite())

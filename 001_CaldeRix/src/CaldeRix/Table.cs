@@ -147,8 +147,9 @@ namespace CaldeRix
             _columns.Sort(
                 delegate(ILDBColumn a, ILDBColumn b) { return a.Ordinal.CompareTo(b.Ordinal); });
 
-            // Recalculate _primaryKeyIndex after sorting (indices may have changed)
+            // Recalculate the key column indices after sorting (indices may have changed)
             _primaryKeyIndex = -1;
+            _primaryKeyIndexes.Clear();
             for (int i = 0; i < _columns.Count; i++)
             {
                 ILDBColumn c = _columns[i];
@@ -156,9 +157,13 @@ namespace CaldeRix
                 if (c.IsPrimaryKey)
                 {
                     _primaryKeyIndex = i;
+                    _primaryKeyIndexes.Add(i);
                     PrimaryKeyColumn = c.Name;
                 }
             }
+
+            // Only a single INTEGER PRIMARY KEY is the rowid alias.
+            _primaryKeyIsRowId = _primaryKeyIsRowId && _primaryKeyIndexes.Count == 1;
 
             if (_primaryKeyIndex < 0)
             {
@@ -268,7 +273,7 @@ namespace CaldeRix
             for (int i = 0; i < _columns.Count; i++)
             {
                 string name = _columns[i].Name;
-                if (string.Equals(name, PrimaryKeyColumn, StringComparison.OrdinalIgnoreCase))
+                if (_columns[i].IsPrimaryKey)
                 {
                     continue;
                 }
@@ -284,10 +289,30 @@ namespace CaldeRix
                 cmd.Parameters.Add(new SqliteParameter(pName, DBNull.Value) { DbType = DbType.Object });
             }
 
-            cmd.Parameters.Add(new SqliteParameter("@id", DBNull.Value) { DbType = DbType.String });
-
             return "UPDATE " + Q(TableName) + " SET " + setPart +
-                   " WHERE " + Q(PrimaryKeyColumn) + " = @id;";
+                   " WHERE " + BuildKeyCondition(cmd) + ";";
+        }
+
+        /// <summary>
+        /// The condition that matches one row by all of its primary key columns, with the
+        /// parameter @idN for the N-th key column.
+        /// </summary>
+        private string BuildKeyCondition(SqliteCommand cmd)
+        {
+            StringBuilder condition = new StringBuilder();
+            for (int k = 0; k < _primaryKeyIndexes.Count; k++)
+            {
+                if (condition.Length > 0)
+                {
+                    condition.Append(" AND ");
+                }
+
+                string pName = "@id" + k.ToString();
+                condition.Append(Q(_columns[_primaryKeyIndexes[k]].Name)).Append(" = ").Append(pName);
+                cmd.Parameters.Add(new SqliteParameter(pName, DBNull.Value) { DbType = DbType.String });
+            }
+
+            return condition.ToString();
         }
 
         /// <summary>
@@ -653,7 +678,7 @@ namespace CaldeRix
                 // 3) Process deletes
                 if (_pendingDeletes.Count > 0)
                 {
-                    string[] ids = new string[_pendingDeletes.Count];
+                    string[][] ids = new string[_pendingDeletes.Count][];
                     _pendingDeletes.CopyTo(ids);
 
                     for (int i = 0; i < ids.Length; i++)
@@ -973,8 +998,7 @@ namespace CaldeRix
             // Non-PK columns
             for (int i = 0; i < count; i++)
             {
-                string name = _columns[i].Name;
-                if (string.Equals(name, PrimaryKeyColumn, StringComparison.OrdinalIgnoreCase))
+                if (_columns[i].IsPrimaryKey)
                 {
                     continue;
                 }
@@ -988,8 +1012,11 @@ namespace CaldeRix
                 cmd.Parameters[parameterIndex++].Value = val;
             }
 
-            // WHERE id = @id using the user PK value mapped to string
-            cmd.Parameters["@id"].Value = Convert.ToString(pkVal);
+            // WHERE key = @idN using each key value mapped to string
+            for (int k = 0; k < _primaryKeyIndexes.Count; k++)
+            {
+                cmd.Parameters["@id" + k.ToString()].Value = Convert.ToString(row.Values[_primaryKeyIndexes[k]]);
+            }
 
             cmd.ExecuteNonQuery();
         }
@@ -1091,12 +1118,18 @@ namespace CaldeRix
                 return;
             }
 
-            _pendingDeletes.Add(idStr);
+            string[] ids = new string[_primaryKeyIndexes.Count];
+            for (int k = 0; k < ids.Length; k++)
+            {
+                ids[k] = Convert.ToString(row.Values[_primaryKeyIndexes[k]]);
+            }
+
+            _pendingDeletes.Add(ids);
         }
 
-        private void DeleteById(string id, SqliteTransaction tx)
+        private void DeleteById(string[] ids, SqliteTransaction tx)
         {
-            if (string.IsNullOrEmpty(id))
+            if (ids == null || ids.Length == 0)
             {
                 return;
             }
@@ -1106,16 +1139,20 @@ namespace CaldeRix
                 cmd.Transaction = tx;
                 cmd.CommandText =
                     "DELETE FROM " + Q(TableName) +
-                    " WHERE " + Q(PrimaryKeyColumn) + " = @id;";
-                cmd.Parameters.AddWithValue("@id", id);
+                    " WHERE " + BuildKeyCondition(cmd) + ";";
+                for (int k = 0; k < ids.Length; k++)
+                {
+                    cmd.Parameters["@id" + k.ToString()].Value = ids[k];
+                }
                 cmd.ExecuteNonQuery();
             }
         }
 
         // Helpers
 
-        private readonly HashSet<string> _pendingDeletes =
-            new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        private readonly List<string[]> _pendingDeletes = new List<string[]>();
+
+        private readonly List<int> _primaryKeyIndexes = new List<int>();
 
         private readonly HashSet<T> _pendingInserts = new HashSet<T>();
 
