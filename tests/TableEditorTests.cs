@@ -1,7 +1,9 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Web.UI;
 using System.Web.UI.WebControls;
 using CaldeRix;
 using Xunit;
@@ -58,6 +60,22 @@ namespace LicenseServer.Tests
                 Assert.Equal(System.Data.DbType.Boolean, source.UpdateParameters["IsDefault"].DbType);
                 Assert.Single(source.DeleteParameters.Cast<Parameter>());
                 Assert.Equal(5, source.InsertParameters.Count);
+
+                DBHelper.AddColumn("Project", "Sales Region", "text");
+                var regions = new Allavan.WebControls.AllavanSqlDataSource { ConnectionString = source.ConnectionString, ProviderName = source.ProviderName };
+                using (DataBase db = DBHelper.GetDataBase())
+                {
+                    Assert.Equal(source.ConnectionString, DBHelper.GenerateDataSource("test.ildb", db, "Project").ConnectionString);
+                    DBHelper.UpdateDataSource(regions, db, "Project");
+                }
+                DataSourceView view = ((IDataSource)regions).GetView("DefaultView");
+                DataSourceViewOperationCallback rethrow = (rows, error) => false;
+                view.Insert(new Hashtable { { "ProjectID", "pr2" }, { "Sales Region", "North" } }, rethrow);
+                view.Update(new Hashtable { { "ProjectID", "pr2" } }, new Hashtable { { "Sales Region", "South" } }, null, rethrow);
+                using (DataBase db = DBHelper.GetDataBase())
+                {
+                    Assert.Equal("South", db.GetTable("Project").GetById("pr2").GetString("Sales Region"));
+                }
             }
         }
 

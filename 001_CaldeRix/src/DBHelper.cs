@@ -112,7 +112,7 @@ public class DBHelper
             }
         }
 
-        datasource.DeleteCommand = "DELETE FROM [" + tablename + "] WHERE [" + primaryKeyColumn.Name + "] = @" + primaryKeyColumn.Name;
+        datasource.DeleteCommand = "DELETE FROM [" + tablename + "] WHERE [" + primaryKeyColumn.Name + "] = " + GetParameterName(primaryKeyColumn.Name);
 
         int count = 0;
         System.Text.StringBuilder sb = new System.Text.StringBuilder();
@@ -134,7 +134,7 @@ public class DBHelper
             {
                 sb.Append(", ");
             }
-            sb.Append("@" + col.Name);
+            sb.Append(GetParameterName(col.Name));
             count++;
         }
         sb.Append(")");
@@ -164,10 +164,10 @@ public class DBHelper
             {
                 sb.Append(", ");
             }
-            sb.Append("[" + col.Name + "] = @" + col.Name);
+            sb.Append("[" + col.Name + "] = " + GetParameterName(col.Name));
             count++;
         }
-        sb.Append(" WHERE [" + primaryKeyColumn.Name + "] = @" + primaryKeyColumn.Name);
+        sb.Append(" WHERE [" + primaryKeyColumn.Name + "] = " + GetParameterName(primaryKeyColumn.Name));
         datasource.UpdateCommand = sb.ToString();
 
         datasource.DeleteParameters.Add(primaryKeyColumn.Name, GetDBType(primaryKeyColumn.ColumnType), "");
@@ -175,6 +175,31 @@ public class DBHelper
         {
             datasource.InsertParameters.Add(col.Name, GetDBType(col.ColumnType), "");
             datasource.UpdateParameters.Add(col.Name, GetDBType(col.ColumnType), "");
+        }
+        datasource.Inserting += RenameCommandParameters;
+        datasource.Updating += RenameCommandParameters;
+        datasource.Deleting += RenameCommandParameters;
+    }
+
+    /// <summary>
+    /// The placeholder of a column's command parameter. A character that a parameter name cannot
+    /// hold is written as _xHHHH_, so that every column name gives a valid placeholder of its own.
+    /// </summary>
+    internal static String GetParameterName(String columnName)
+    {
+        return "@" + System.Text.RegularExpressions.Regex.Replace(columnName, "\\W",
+            m => "_x" + ((int)m.Value[0]).ToString("X4") + "_");
+    }
+
+    /// <summary>
+    /// The data source names each command parameter after its column; this gives it the name of
+    /// the column's placeholder.
+    /// </summary>
+    internal static void RenameCommandParameters(object sender, System.Web.UI.WebControls.SqlDataSourceCommandEventArgs e)
+    {
+        foreach (System.Data.Common.DbParameter parameter in e.Command.Parameters)
+        {
+            parameter.ParameterName = GetParameterName(parameter.ParameterName.TrimStart('@'));
         }
     }
 
@@ -229,7 +254,7 @@ public class DBHelper
     {
         System.Web.UI.WebControls.SqlDataSource ds = new System.Web.UI.WebControls.SqlDataSource();
         ds.ID = "SqlDataSource2";
-        ds.ConnectionString = GenerateConnectionString(dblocation);
+        ds.ConnectionString = GenerateConnectionString(dblocation, ConfigurationHelper.GetAppSetting("dbpassword"));
         ds.ProviderName = "Microsoft.Data.Sqlite";
         UpdateDataSource(ds, db, tablename);
         return ds;

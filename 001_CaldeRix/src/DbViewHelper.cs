@@ -45,7 +45,7 @@ public static class DbViewHelper
 
         var sb = new StringBuilder();
 
-        sb.Append("DELETE FROM [" + tableName + "] WHERE [" + primaryKey.Name + "] = @" + primaryKey.Name);
+        sb.Append("DELETE FROM [" + tableName + "] WHERE [" + primaryKey.Name + "] = " + DBHelper.GetParameterName(primaryKey.Name));
         dataSource.DeleteCommand = sb.ToString();
 
         sb.Length = 0;
@@ -64,7 +64,7 @@ public static class DbViewHelper
         {
             if (index > 0)
                 sb.Append(", ");
-            sb.Append("@" + column.Name);
+            sb.Append(DBHelper.GetParameterName(column.Name));
             index++;
         }
         sb.Append(")");
@@ -83,15 +83,15 @@ public static class DbViewHelper
             {
                 // Blank DATETIME edit textboxes bind the empty string; keep the
                 // persisted value rather than writing NULL into a required column.
-                sb.Append("] = COALESCE(NULLIF(TRIM(CAST(@" + column.Name + " AS TEXT)), ''), [" + column.Name + "])");
+                sb.Append("] = COALESCE(NULLIF(TRIM(CAST(" + DBHelper.GetParameterName(column.Name) + " AS TEXT)), ''), [" + column.Name + "])");
             }
             else
             {
-                sb.Append("] = @" + column.Name);
+                sb.Append("] = " + DBHelper.GetParameterName(column.Name));
             }
             index++;
         }
-        sb.Append(" WHERE [" + primaryKey.Name + "] = @" + primaryKey.Name);
+        sb.Append(" WHERE [" + primaryKey.Name + "] = " + DBHelper.GetParameterName(primaryKey.Name));
         dataSource.UpdateCommand = sb.ToString();
 
         dataSource.DeleteParameters.Clear();
@@ -107,6 +107,12 @@ public static class DbViewHelper
 
         dataSource.Updating -= NormalizeUpdateParameterValues;
         dataSource.Updating += NormalizeUpdateParameterValues;
+        dataSource.Inserting -= DBHelper.RenameCommandParameters;
+        dataSource.Inserting += DBHelper.RenameCommandParameters;
+        dataSource.Updating -= DBHelper.RenameCommandParameters;
+        dataSource.Updating += DBHelper.RenameCommandParameters;
+        dataSource.Deleting -= DBHelper.RenameCommandParameters;
+        dataSource.Deleting += DBHelper.RenameCommandParameters;
     }
 
     private static void NormalizeUpdateParameterValues(object sender, SqlDataSourceCommandEventArgs e)
