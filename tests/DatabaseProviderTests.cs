@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Text;
 using DB;
 using Microsoft.Data.Sqlite;
@@ -33,6 +34,22 @@ namespace LicenseServer.Tests
             }
         }
 
+        [DllImport("libc")]
+        static extern long readlink(string path, byte[] buffer, long size);
+
+        /// <summary>
+        /// Whether this process holds the file open, read from the links in /proc/self/fd.
+        /// </summary>
+        static bool IsOpen(string path)
+        {
+            var target = new byte[4096];
+            return Directory.GetFiles("/proc/self/fd").Any(fd =>
+            {
+                long length = readlink(fd, target, target.Length);
+                return length > 0 && Encoding.UTF8.GetString(target, 0, (int)length) == path;
+            });
+        }
+
         [Fact]
         public void NewFileIsEncryptedOpensWithItsPasswordOnlyAndRekeys()
         {
@@ -46,6 +63,8 @@ namespace LicenseServer.Tests
                 Assert.False(HasPlainHeader(path));
                 Assert.Equal(DatabaseEncryptionFormat.ModernChaCha20Poly1305, DatabaseProvider.DetectFormat(path, "first"));
                 Assert.Throws<InvalidDataException>(() => DatabaseProvider.OpenDetected(path, "wrong"));
+                Assert.Throws<InvalidDataException>(() => DatabaseProvider.OpenDetected(path, ""));
+                Assert.False(IsOpen(path));
 
                 using (SqliteConnection connection = DatabaseProvider.OpenDetected(path, "first"))
                 {

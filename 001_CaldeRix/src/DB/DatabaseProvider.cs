@@ -109,14 +109,23 @@ namespace DB
             }
 
             var connection = new Microsoft.Data.Sqlite.SqliteConnection(connectionString);
-            connection.Open();
-
-            if (createRcc20ForEmptyFile && !String.IsNullOrEmpty(password))
+            try
             {
-                ApplyKey(connection, password);
+                connection.Open();
+
+                if (createRcc20ForEmptyFile && !String.IsNullOrEmpty(password))
+                {
+                    ApplyKey(connection, password);
+                }
+
+                Probe(connection);
+            }
+            catch
+            {
+                connection.Dispose();
+                throw;
             }
 
-            Probe(connection);
             return connection;
         }
 
