@@ -28,7 +28,7 @@ public static class DatabaseTemporaryFileCleanup
             throw new ArgumentOutOfRangeException("minimumAge");
         }
 
-        var fullDirectory = Path.GetFullPath(appDataDirectory);
+        var fullDirectory = Path.GetFullPath(appDataDirectory).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
         if (!Directory.Exists(fullDirectory))
         {
             return 0;
