@@ -29,6 +29,7 @@ namespace LicenseServer.Tests
             listener.Start();
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
+            Root = root;
             Url = "http://127.0.0.1:" + port + "/Default.aspx";
             _server = Process.Start(new ProcessStartInfo("bash", Path.Combine(root, "serve-example.sh") + " " + port) { UseShellExecute = false });
             for (int attempt = 0; ; attempt++)
@@ -38,11 +39,12 @@ namespace LicenseServer.Tests
             }
         }
 
+        public string Root { get; private set; }
         public string Url { get; private set; }
 
-        public string Get()
+        public string Get(string path = "Default.aspx")
         {
-            using (var client = new WebClient()) return client.DownloadString(Url);
+            using (var client = new WebClient()) return client.DownloadString(new Uri(new Uri(Url), path));
         }
 
         /// <summary>
@@ -56,7 +58,8 @@ namespace LicenseServer.Tests
             form["__EVENTTARGET"] = target;
             form["__EVENTARGUMENT"] = argument;
             if (fields != null) form.Add(fields);
-            using (var client = new WebClient()) return Encoding.UTF8.GetString(client.UploadValues(Url, form));
+            string action = WebUtility.HtmlDecode(Regex.Match(page, "<form [^>]*action=\"([^\"]*)\"").Groups[1].Value);
+            using (var client = new WebClient()) return Encoding.UTF8.GetString(client.UploadValues(new Uri(new Uri(Url), action), form));
         }
 
         /// <summary>
@@ -179,6 +182,48 @@ namespace LicenseServer.Tests
             string refused = _site.Filter(page, "LicenseType", "");
             Assert.Contains("<span>Enter a search value.</span>", refused);
             Assert.Equal(2, ExampleSite.Chips(refused).Length);
+        }
+
+        /// <summary>
+        /// A page of the tests' own beside the example: the grid without paging over the server query
+        /// source, with a record ID field that is no data key, and a grid over a plain SqlDataSource.
+        /// </summary>
+        const string GridsPage = @"<%@ Page Language=""C#"" %>
+<%@ Register TagPrefix=""allavan"" Namespace=""Allavan.WebControls"" Assembly=""Allavan.WebControls"" %>
+<script runat=""server"">
+void Page_Init(object sender, EventArgs e) { LicenseSource.ConnectionString = PlainSource.ConnectionString = DBHelper.GenerateConnectionString(""example.ildb"", ""example-password""); }
+</script>
+<html><body><form id=""form1"" runat=""server"">
+<allavan:AllavanSqlDataSource ID=""LicenseSource"" runat=""server"" ProviderName=""Microsoft.Data.Sqlite"" SelectCommand=""SELECT * FROM [License]"" />
+<allavan:CompleteGridView ID=""LicenseGrid"" runat=""server"" DataSourceID=""LicenseSource"" DataKeyNames=""LicenseID"" RecordIdField=""CustomerID""
+  AutoGenerateColumns=""false"" ShowFilter=""true"" ShowCount=""true""><Columns><asp:BoundField DataField=""LicenseID"" /><asp:BoundField DataField=""LicenseType"" /></Columns></allavan:CompleteGridView>
+<asp:SqlDataSource ID=""PlainSource"" runat=""server"" ProviderName=""Microsoft.Data.Sqlite"" SelectCommand=""SELECT * FROM [License] WHERE [LicenseType] = 'Trial'"" />
+<allavan:CompleteGridView ID=""PlainGrid"" runat=""server"" DataSourceID=""PlainSource"" AllowPaging=""true"" PageSize=""4"" ShowCount=""true"" />
+</form></body></html>";
+
+        [Fact]
+        public void AnUnpagedGridFiltersOnTheServerAndEveryGridCountsItsRows()
+        {
+            string path = Path.Combine(_site.Root, "examples/Grids.aspx");
+            File.WriteAllText(path, GridsPage);
+            try
+            {
+                string page = _site.Get("Grids.aspx");
+                Assert.Equal("Displaying items 1 to 4 from 10", ExampleSite.Count(Regex.Split(page, "id=\"PlainGrid\"")[1]));
+
+                page = _site.Filter(page, "LicenseType", "Trial");
+                string[] grids = Regex.Split(page, "id=\"PlainGrid\"");
+                Assert.Equal(Licenses(3, 6, 9, 12, 15, 18, 21, 24, 27, 30), ExampleSite.Ids(grids[0]).OrderBy(id => id));
+                Assert.Equal("Displaying items 1 to 10 from 10", ExampleSite.Count(grids[0]));
+                Assert.Equal("Displaying items 1 to 4 from 10", ExampleSite.Count(grids[1]));
+
+                page = _site.Filter(page, "CustomerID", "C2", match: "Exact");
+                Assert.Equal(Licenses(12, 27), ExampleSite.Ids(Regex.Split(page, "id=\"PlainGrid\"")[0]).OrderBy(id => id));
+            }
+            finally
+            {
+                File.Delete(path);
+            }
         }
 
         [Fact]

@@ -234,6 +234,9 @@ namespace Allavan.WebControls
             }
 
             int result = base.CreateChildControls(dataSource, dataBinding);
+            // All rows: the count that binding gives, or on a postback the count kept in view state.
+            ICollection restored = dataSource as ICollection;
+            _totalRowCount = dataBinding ? result : restored != null ? restored.Count : 0;
             Table table = ChildTable;
 
             if (table == null)
@@ -739,7 +742,7 @@ namespace Allavan.WebControls
         {
             AllavanSqlDataSource dataSource = GetDataSource() as AllavanSqlDataSource;
 
-            if (dataSource == null || !AllowPaging)
+            if (dataSource == null)
             {
                 return;
             }
@@ -767,7 +770,8 @@ namespace Allavan.WebControls
                     ? QuoteIdentifier(recordIdColumn)
                     : string.Empty;
 
-            int firstRecordIndex = PageIndex * PageSize;
+            // Without paging, the one page holds every row.
+            int firstRecordIndex = AllowPaging ? PageIndex * PageSize : 0;
             _totalRowCount = dataSource.PrepareServerSelect(
                 whereClause,
                 parameters,
@@ -775,7 +779,7 @@ namespace Allavan.WebControls
                 SortDirection == SortDirection.Descending,
                 sortTiebreakerColumnName,
                 firstRecordIndex,
-                PageSize);
+                AllowPaging ? PageSize : int.MaxValue);
 
             if (_totalRowCount > 0 && firstRecordIndex >= _totalRowCount)
             {
@@ -943,6 +947,11 @@ namespace Allavan.WebControls
                 {
                     result.Add(field.SortExpression);
                 }
+            }
+
+            if (GetRecordIdColumn().Length > 0)
+            {
+                result.Add(GetRecordIdColumn());
             }
 
             return result;
