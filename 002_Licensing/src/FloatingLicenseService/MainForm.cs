@@ -165,7 +165,8 @@ namespace FloatingLicenseService {
                     WindowsServiceInstaller.Install(FloatingLicenseManager.FloatingLicenseServiceName, FloatingLicenseManager.FloatingLicenseServiceDisplayName, Application.ExecutablePath + " run_as_service");
                 }
                 _service_uninstalled = false;
-            } catch {
+            } catch (Exception ex) {
+                MessageBox.Show("The Windows service could not be installed: " + ex.Message);
             }
         }
 
@@ -179,7 +180,8 @@ namespace FloatingLicenseService {
                 WindowsServiceInstaller.Uninstall(FloatingLicenseManager.FloatingLicenseServiceName);
                 // If Uninstall throws, this line is skipped, so the flag stays false.
                 _service_uninstalled = true;
-            } catch {
+            } catch (Exception ex) {
+                MessageBox.Show("The Windows service could not be uninstalled: " + ex.Message);
             }
         }
 
@@ -219,8 +221,9 @@ namespace FloatingLicenseService {
 
 
         private void showCurrentFloatingUsersToolStripMenuItem_Click(object sender, EventArgs e) {
-            ClipboardListApp.ClipboardListForm f = new ClipboardListApp.ClipboardListForm();
-            f.ShowDialog();
+            using (ClipboardListApp.ClipboardListForm f = new ClipboardListApp.ClipboardListForm()) {
+                f.ShowDialog();
+            }
         }
         /// <summary>
         /// Any failure while reading the current identity counts as not an administrator.
