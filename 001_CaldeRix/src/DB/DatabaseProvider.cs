@@ -95,10 +95,10 @@ namespace DB
 
         public static Microsoft.Data.Sqlite.SqliteConnection OpenModern(string path, string password, bool pooling)
         {
-            bool createRcc20ForEmptyFile = !String.Equals(path, ":memory:", StringComparison.Ordinal) &&
+            bool createChaCha20ForEmptyFile = !String.Equals(path, ":memory:", StringComparison.Ordinal) &&
                     (!File.Exists(path) || new FileInfo(path).Length == 0);
             string connectionString;
-            if (createRcc20ForEmptyFile)
+            if (createChaCha20ForEmptyFile)
             {
                 string uri = new Uri(Path.GetFullPath(path)).AbsoluteUri + "?cipher=chacha20";
                 connectionString = CreateModernConnectionString(uri, null, pooling);
@@ -113,7 +113,7 @@ namespace DB
             {
                 connection.Open();
 
-                if (createRcc20ForEmptyFile && !String.IsNullOrEmpty(password))
+                if (createChaCha20ForEmptyFile && !String.IsNullOrEmpty(password))
                 {
                     ApplyKey(connection, password);
                 }
