@@ -436,7 +436,7 @@ public static class SystemHealthService
     {
         List<string> findings = new List<string>();
         int userVersion = Convert.ToInt32(db.ExecuteScalar("PRAGMA user_version") ??
-            (object)0, CultureInfo.InvariantCulture);
+            0, CultureInfo.InvariantCulture);
 
         if (userVersion != 6)
         {
@@ -447,13 +447,13 @@ public static class SystemHealthService
             "PasswordPepperFingerprint", "EncryptionFormat", "EncryptionVersion"))
         {
             long metadataRows = Convert.ToInt64(db.ExecuteScalar("SELECT COUNT(*) FROM [DatabaseMetadata] WHERE [MetadataID]=@id",
-                new SqliteParameter("@id", "intellilock-schema")) ?? (object)0, CultureInfo.InvariantCulture);
+                new SqliteParameter("@id", "intellilock-schema")) ?? 0, CultureInfo.InvariantCulture);
             if (metadataRows != 1)
                 findings.Add("The IntelliLock schema metadata row is missing.");
             else
             {
                 int metadataVersion = Convert.ToInt32(db.ExecuteScalar("SELECT [SchemaVersion] FROM [DatabaseMetadata] WHERE [MetadataID]=@id",
-                    new SqliteParameter("@id", "intellilock-schema")) ?? (object)0, CultureInfo.InvariantCulture);
+                    new SqliteParameter("@id", "intellilock-schema")) ?? 0, CultureInfo.InvariantCulture);
                 if (metadataVersion != 6)
                 {
                     findings.Add("DatabaseMetadata reports schema version " +
@@ -465,7 +465,7 @@ public static class SystemHealthService
                 int encryptionVersion = Convert.ToInt32(db.ExecuteScalar(
                     "SELECT [EncryptionVersion] FROM [DatabaseMetadata] WHERE [MetadataID]=@id",
                     new SqliteParameter("@id", "intellilock-schema")) ??
-                    (object)0, CultureInfo.InvariantCulture);
+                    0, CultureInfo.InvariantCulture);
                 if (!String.Equals(encryptionFormat, "sqlite3mc-chacha20-poly1305", StringComparison.Ordinal) ||
                     encryptionVersion != 1)
                 {
@@ -546,7 +546,7 @@ public static class SystemHealthService
             {
                 long bindingCount = Convert.ToInt64(db.ExecuteScalar(
                     "SELECT COUNT(*) FROM [LicensingServiceLegacyBinding] WHERE [ServiceKind]=@kind COLLATE NOCASE",
-                    new SqliteParameter("@kind", serviceKind)) ?? (object)0, CultureInfo.InvariantCulture);
+                    new SqliteParameter("@kind", serviceKind)) ?? 0, CultureInfo.InvariantCulture);
                 if (bindingCount != 1)
                 {
                     AddIssue(issues, "missing-root-service-binding-" + serviceKind.ToLowerInvariant(),
@@ -560,7 +560,7 @@ public static class SystemHealthService
 
         if (HasColumns(tables, columns, "AccessManager", "AccessID", "UserName"))
         {
-            long adminCount = Convert.ToInt64(db.ExecuteScalar("SELECT COUNT(*) FROM [AccessManager]") ?? (object)0, CultureInfo.InvariantCulture);
+            long adminCount = Convert.ToInt64(db.ExecuteScalar("SELECT COUNT(*) FROM [AccessManager]") ?? 0, CultureInfo.InvariantCulture);
             if (adminCount == 0)
             {
                 AddIssue(issues, "missing-administrator", SystemHealthSeverity.Error,
@@ -611,7 +611,7 @@ public static class SystemHealthService
                     "AccessManager.aspx");
 
                 long fullAdminCount = Convert.ToInt64(db.ExecuteScalar(
-                    "SELECT COUNT(*) FROM [AccessManager] WHERE [AddRecords]=1 AND [EditRecords]=1 AND [DeleteRecords]=1 AND [AccessToAccessManager]=1 AND [AccessToDatabaseManager]=1 AND [AccessToTableEditor]=1") ?? (object)0, CultureInfo.InvariantCulture);
+                    "SELECT COUNT(*) FROM [AccessManager] WHERE [AddRecords]=1 AND [EditRecords]=1 AND [DeleteRecords]=1 AND [AccessToAccessManager]=1 AND [AccessToDatabaseManager]=1 AND [AccessToTableEditor]=1") ?? 0, CultureInfo.InvariantCulture);
                 if (fullAdminCount == 0)
                 {
                     AddIssue(issues, "missing-full-administrator", SystemHealthSeverity.Error,
@@ -622,7 +622,7 @@ public static class SystemHealthService
             }
 
             long duplicateUsernameGroups = Convert.ToInt64(db.ExecuteScalar(
-                "SELECT COUNT(*) FROM (SELECT [UserName] FROM [AccessManager] GROUP BY [UserName] COLLATE NOCASE HAVING COUNT(*)>1)") ?? (object)0, CultureInfo.InvariantCulture);
+                "SELECT COUNT(*) FROM (SELECT [UserName] FROM [AccessManager] GROUP BY [UserName] COLLATE NOCASE HAVING COUNT(*)>1)") ?? 0, CultureInfo.InvariantCulture);
             if (duplicateUsernameGroups > 0)
             {
                 AddIssue(issues, "duplicate-usernames", SystemHealthSeverity.Error,
@@ -634,7 +634,7 @@ public static class SystemHealthService
 
         if (HasColumns(tables, columns, "Project", "ProjectID", "IsDefault"))
         {
-            long projectCount = Convert.ToInt64(db.ExecuteScalar("SELECT COUNT(*) FROM [Project]") ?? (object)0, CultureInfo.InvariantCulture);
+            long projectCount = Convert.ToInt64(db.ExecuteScalar("SELECT COUNT(*) FROM [Project]") ?? 0, CultureInfo.InvariantCulture);
             if (projectCount == 0)
             {
                 AddIssue(issues, "missing-project", SystemHealthSeverity.Error,
@@ -644,7 +644,7 @@ public static class SystemHealthService
             }
             else if (projectCount > 1)
             {
-                long defaultCount = Convert.ToInt64(db.ExecuteScalar("SELECT COUNT(*) FROM [Project] WHERE [IsDefault]=1") ?? (object)0, CultureInfo.InvariantCulture);
+                long defaultCount = Convert.ToInt64(db.ExecuteScalar("SELECT COUNT(*) FROM [Project] WHERE [IsDefault]=1") ?? 0, CultureInfo.InvariantCulture);
                 if (defaultCount != 1)
                 {
                     AddIssue(issues, "ambiguous-default-project", SystemHealthSeverity.Warning,
@@ -666,7 +666,7 @@ public static class SystemHealthService
 
         long rowCount = Convert.ToInt64(db.ExecuteScalar("SELECT COUNT(*) FROM " + QuoteIdentifier(table) +
             " WHERE " + QuoteIdentifier(keyColumn) + "=@value",
-            new SqliteParameter("@value", keyValue)) ?? (object)0, CultureInfo.InvariantCulture);
+            new SqliteParameter("@value", keyValue)) ?? 0, CultureInfo.InvariantCulture);
 
         if (rowCount == 1)
             return;
@@ -743,7 +743,7 @@ public static class SystemHealthService
         string quotedTable = QuoteIdentifier(table);
         string quotedId = QuoteIdentifier(idColumn);
         long affectedCount = Convert.ToInt64(db.ExecuteScalar("SELECT COUNT(*) FROM " + quotedTable +
-            " WHERE " + predicate) ?? (object)0, CultureInfo.InvariantCulture);
+            " WHERE " + predicate) ?? 0, CultureInfo.InvariantCulture);
 
         if (affectedCount <= 0)
             return;
@@ -865,7 +865,7 @@ public static class SystemHealthService
             return;
 
         long affectedCount = Convert.ToInt64(db.ExecuteScalar(
-            "SELECT COUNT(*) FROM [FloatingLicense] WHERE TRIM(COALESCE([LicenseID], ''))=''") ?? (object)0,
+            "SELECT COUNT(*) FROM [FloatingLicense] WHERE TRIM(COALESCE([LicenseID], ''))=''") ?? 0,
             CultureInfo.InvariantCulture);
         if (affectedCount <= 0)
             return;
@@ -891,7 +891,7 @@ public static class SystemHealthService
             return;
 
         long affectedCount = Convert.ToInt64(db.ExecuteScalar(
-            "SELECT COUNT(*) FROM (SELECT [LicenseID] FROM [FloatingLicense] WHERE TRIM(COALESCE([LicenseID], ''))<>'' GROUP BY [LicenseID] HAVING COUNT(*)>1)") ?? (object)0,
+            "SELECT COUNT(*) FROM (SELECT [LicenseID] FROM [FloatingLicense] WHERE TRIM(COALESCE([LicenseID], ''))<>'' GROUP BY [LicenseID] HAVING COUNT(*)>1)") ?? 0,
             CultureInfo.InvariantCulture);
         if (affectedCount <= 0)
             return;
@@ -950,7 +950,7 @@ public static class SystemHealthService
         if (!String.IsNullOrEmpty(additionalPredicate))
             predicate += " AND (" + additionalPredicate + ")";
 
-        long count = Convert.ToInt64(db.ExecuteScalar("SELECT COUNT(*) FROM " + quotedSource + " s WHERE " + predicate) ?? (object)0, CultureInfo.InvariantCulture);
+        long count = Convert.ToInt64(db.ExecuteScalar("SELECT COUNT(*) FROM " + quotedSource + " s WHERE " + predicate) ?? 0, CultureInfo.InvariantCulture);
         if (count <= 0)
             return;
 

@@ -81,8 +81,7 @@ namespace CaldeRix
 
 				public void SetGuid(string columnName, Guid data)
 				{
-						Guid emptyGuid = Guid.Empty;
-						if (emptyGuid.Equals(data))  this[columnName] = DBNull.Value;
+						if (Guid.Empty.Equals(data)) this[columnName] = DBNull.Value;
 						else this[columnName] = data;
 				}
 

@@ -533,7 +533,7 @@ namespace CaldeRix
                                 sb.Append(", ");
                             }
                             sb.Append(inParam);
-                            cmd.Parameters.AddWithValue(inParam, element ?? (object)DBNull.Value);
+                            cmd.Parameters.AddWithValue(inParam, element ?? DBNull.Value);
                             first = false;
                         }
 
