@@ -8,15 +8,15 @@ namespace IntelliLock.Licensing
         internal const string FloatingLicenseServiceName = "FloatingLicenseService";
         internal const string FloatingLicenseServiceDisplayName = "Floating License Service";
         internal static int Port = 2202;
-        internal static string ReportTitle = "";
-        internal static string ReportNote = "FloatingLicense";
+        internal static string ServerName = "";
+        internal static string UserName = "FloatingLicense";
         static bool remoteServerCreated;
 
         internal static string GetLocalUri()
         {
             LoadSettings();
             return "IPv4:" + Dns.GetHostEntry("localhost").HostName + ":"
-                + Port + ":" + ReportTitle;
+                + Port + ":" + ServerName;
         }
 
         internal static void LoadSettings()
@@ -30,12 +30,12 @@ namespace IntelliLock.Licensing
                 object serverObj = CurrentLicense.License.LicenseInformation["server"];
                 if (serverObj != null)
                 {
-                    ReportTitle = serverObj.ToString();
+                    ServerName = serverObj.ToString();
                 }
                 object userObj = CurrentLicense.License.LicenseInformation["user"];
                 if (userObj != null)
                 {
-                    ReportNote = userObj.ToString();
+                    UserName = userObj.ToString();
                 }
             }
         }
