@@ -1,20 +1,11 @@
 using System;
-using System.ComponentModel;
-using System.Linq;
-using System.Net.Sockets;
-using System.ServiceProcess;
 using System.Text;
-using System.Threading;
-using System.Net.NetworkInformation;
-using System.Security.Cryptography;
-using System.Drawing;
-using System.Drawing.Imaging;
 using System.Windows.Forms;
 using IntelliLock.Licensing;
 
-namespace ClipboardListApp
+namespace FloatingLicenseService
 {
-    public class ClipboardListForm : Form
+    public class CurrentUsersForm : Form
     {
         private System.ComponentModel.IContainer components = null;
         private ListBox listProcessesWithPort;
@@ -22,7 +13,7 @@ namespace ClipboardListApp
         private Button btnClose;
         private System.Windows.Forms.Timer refreshTimer;
 
-        public ClipboardListForm()
+        public CurrentUsersForm()
         {
             InitializeComponent();
             UpdateList();
@@ -130,7 +121,7 @@ namespace ClipboardListApp
             this.refreshTimer.Interval = 2000;
             this.refreshTimer.Tick += new System.EventHandler(this.RefreshTimer_Tick);
 
-            // ClipboardListForm
+            // CurrentUsersForm
             this.AutoScaleDimensions = new System.Drawing.SizeF(10F, 25F);
             this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
             this.ClientSize = new System.Drawing.Size(800, 450);

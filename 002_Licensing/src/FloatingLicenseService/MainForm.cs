@@ -221,7 +221,7 @@ namespace FloatingLicenseService {
 
 
         private void showCurrentFloatingUsersToolStripMenuItem_Click(object sender, EventArgs e) {
-            using (ClipboardListApp.ClipboardListForm f = new ClipboardListApp.ClipboardListForm()) {
+            using (CurrentUsersForm f = new CurrentUsersForm()) {
                 f.ShowDialog();
             }
         }
