@@ -47,7 +47,7 @@ namespace Allavan.WebControls
 
             var baseParameterValues = SelectParameters.GetValues(HttpContext.Current, this);
             string filteredSource = BuildFilteredSource(_baseSelectCommand, whereClause);
-            int totalRowCount = _totalRowCount = ExecuteCount(filteredSource, baseParameterValues, parameters);
+            _totalRowCount = ExecuteCount(filteredSource, baseParameterValues, parameters);
             string orderBy = BuildOrderBy(quotedOrderColumn, descending, quotedTieBreakerColumn);
 
             SelectCommand = filteredSource + orderBy + " LIMIT " +
@@ -55,7 +55,7 @@ namespace Allavan.WebControls
                 Math.Max(0, startRowIndex).ToString(CultureInfo.InvariantCulture);
             _generatedParameters = parameters;
             FilterExpression = string.Empty;
-            return totalRowCount;
+            return _totalRowCount;
         }
 
         private static string BuildOrderBy(string quotedOrderColumn, bool descending,
